@@ -479,6 +479,76 @@ namespace BelreNor
             }
         }
 
+        private static string GetAgentHeartbeatFilePath()
+        {
+            return Path.Combine(HostConfig.GetSharedDirPath(), "agent_heartbeat.txt");
+        }
+
+        /// <summary>
+        /// Record di battito dell'agente, una riga pid|utcTicks|idVisibile|pin|clientId, riscritta
+        /// ogni pochi secondi da RunAgentHeartbeatFileLoopAsync.
+        /// </summary>
+        public static void WriteAgentHeartbeat(int pid, string visibleId, string pin, string clientId)
+        {
+            try
+            {
+                HostConfig.EnsureSecuredSharedDirOnce();
+                string path = GetAgentHeartbeatFilePath();
+                HostConfig.ThrowIfReparsePoint(path);
+                File.WriteAllText(path, pid + "|" + DateTime.UtcNow.Ticks + "|" + (visibleId ?? "") + "|" + (pin ?? "") + "|" + (clientId ?? ""));
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>Legge il record di battito; false se manca o è più vecchio di 8 secondi, come lo stato dell'agente.</summary>
+        internal static bool TryReadAgentHeartbeat(out int pid, out string visibleId, out string pin, out string clientId)
+        {
+            pid = 0;
+            visibleId = pin = clientId = "";
+            try
+            {
+                string path = GetAgentHeartbeatFilePath();
+                if (!File.Exists(path)) return false;
+                string[] parts = File.ReadAllText(path).Trim().Split('|');
+                long ticks;
+                if (parts.Length < 5 || !int.TryParse(parts[0], out pid) || !long.TryParse(parts[1], out ticks)) return false;
+                long ageMs = (DateTime.UtcNow.Ticks - ticks) / TimeSpan.TicksPerMillisecond;
+                if (ageMs < -5000 || ageMs > 8000) return false;
+                visibleId = parts[2];
+                pin = parts[3];
+                clientId = parts[4];
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>PIN e client dell'ultimo battito, e se una finestra utente risulta aperta.</summary>
+        public static void ReadLiveAgentState(out string pin, out string clientId, out bool userHadForm)
+        {
+            int pid;
+            string visibleId;
+            TryReadAgentHeartbeat(out pid, out visibleId, out pin, out clientId);
+            userHadForm = IsGlobalMutexHeld(GuiWindowVisibleMutexName);
+        }
+
+        public static bool WaitForMqttRestartAfterElevationPid(int pid, int timeoutMs, int intervalMs)
+        {
+            return false;
+        }
+
+        public static void HandOffAgentToUserSessionIfPresent()
+        {
+        }
+
+        public static void ShutdownElevatedGuiAfterSuccessfulElevationHandoff(int pid)
+        {
+        }
+
         /// <summary>
         /// The state file is a single line of pipe-separated fields:
         /// build|utcTicks|mqtt|hosting|hostId|pin. The sixth field is optional, so a five-field

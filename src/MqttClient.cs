@@ -453,17 +453,27 @@ namespace BelreNor {
             var plain = Encoding.UTF8.GetBytes(text ?? "");
             return PublishEncryptedAsync(topicName, cipher, innerTag, plain, 0, plain.Length);
         }
-        public async Task PublishEncryptedAsync(string topicName, SessionCipher cipher, byte innerTag, byte[] plain, int offset, int count) {
-            if (cipher == null) return;
-            await writeSemaphore.WaitAsync().ConfigureAwait(false);
+        /// <summary>Publishes waiting for the write lock.</summary>
+        public int OutboundQueueLength { get { return Interlocked.CompareExchange(ref outboundQueueLength, 0, 0); } }
+        int outboundQueueLength;
+        /// <summary>True when the packet was written; false with no live connection or a failed write.</summary>
+        public async Task<bool> PublishEncryptedAsync(string topicName, SessionCipher cipher, byte innerTag, byte[] plain, int offset, int count) {
+            if (cipher == null) return false;
+            Interlocked.Increment(ref outboundQueueLength);
+            try { await writeSemaphore.WaitAsync().ConfigureAwait(false); } finally { Interlocked.Decrement(ref outboundQueueLength); }
             try {
                 var s = stream;
-                if (s == null || intentionalDisconnect) throw new InvalidOperationException("Connessione MQTT non attiva.");
+                if (s == null || intentionalDisconnect) return false;
                 // Encryption runs while the write lock is held, so the cipher's output order
                 // matches the order on the wire.
                 var enc = cipher.Encrypt(innerTag, plain, offset, count);
                 var packet = BuildPublishPacket(topicName, enc);
                 await s.WriteAsync(packet, 0, packet.Length).ConfigureAwait(false);
+                return true;
+            } catch (IOException) {
+                return false;
+            } catch (ObjectDisposedException) {
+                return false;
             } finally {
                 writeSemaphore.Release();
             }

@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace BelreNor
+{
+    public partial class BelreNorApp : Form
+    {
+        /// <summary>Fallimenti PIN consecutivi che bloccano una chiave.</summary>
+        private const int PinFailuresBeforeLockout = 5;
+        private static readonly TimeSpan PinLockoutDuration = TimeSpan.FromMinutes(5);
+
+        // ---- Registrazione sul broker ----
+
+        /// <summary>
+        /// Mantiene la registrazione sul broker finché il token non viene annullato; nell'agente
+        /// libera il flag di EnsureAgentMqttRunning quando il ciclo finisce.
+        /// </summary>
+        private async Task RunHostMqttLoopAsync(CancellationToken token)
+        {
+            try
+            {
+                await ConnectAndMaintainMqttHostAsync(token).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (isAgentMode)
+                {
+                    lock (agentMqttLifecycleLock)
+                    {
+                        if (agentMqttCts == null || agentMqttCts.Token == token)
+                            agentMqttRunning = false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Attesa prima di riconnettersi: 1 s raddoppiato a ogni fallimento fino a 30 s, con una
+        /// variazione casuale fino al 25% perché più host non ritornino tutti insieme.
+        /// </summary>
+        internal static int ComputeJitteredReconnectDelayMs(int failures)
+        {
+            int exponent = Math.Max(0, Math.Min(failures - 1, 5));
+            int baseMs = Math.Min(30000, 1000 << exponent);
+            byte[] r = new byte[2];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(r);
+            int jitter = (int)((baseMs / 4) * (((r[0] << 8) | r[1]) / 65535.0));
+            return baseMs + jitter;
+        }
+
+        /// <summary>Avvia (o riavvia) la registrazione sul broker della finestra.</summary>
+        private void StartMqtt()
+        {
+            if (hostNetCts == null || hostNetCts.IsCancellationRequested) hostNetCts = new CancellationTokenSource();
+            CancellationToken ct = hostNetCts.Token;
+            Forget(Task.Run(() => RunHostMqttLoopAsync(ct)));
+        }
+
+        /// <summary>Pubblica un messaggio in chiaro sul client MQTT dell'host.</summary>
+        private void SendMqttMessage(string topic, string text)
+        {
+            MqttClient client = mqttClient;
+            if (client == null) return;
+            Forget(client.PublishAsync(topic, Encoding.UTF8.GetBytes(text ?? "")));
+        }
+
+        private void HandleMessage(string topic, byte[] payload)
+        {
+        }
+
+        // ---- PIN ----
+
+        private string GetCurrentHostPin()
+        {
+            return isAgentMode ? HostConfig.LoadServicePin() : hostPin;
+        }
+
+        private bool IsPinAuthLockedOut(string key)
+        {
+            lock (pinAttemptLock)
+            {
+                PinBucketState state;
+                return pinBuckets.TryGetValue(key, out state) && state.LockedUntilUtc > DateTime.UtcNow;
+            }
+        }
+
+        /// <summary>Un successo azzera la chiave; ogni quinto fallimento la blocca per cinque minuti.</summary>
+        private void RecordPinAuthResult(string key, bool ok)
+        {
+            lock (pinAttemptLock)
+            {
+                if (ok)
+                {
+                    pinBuckets.Remove(key);
+                    return;
+                }
+                PinBucketState state;
+                if (!pinBuckets.TryGetValue(key, out state))
+                {
+                    state = new PinBucketState();
+                    pinBuckets[key] = state;
+                }
+                state.Failures++;
+                if (state.Failures >= PinFailuresBeforeLockout)
+                {
+                    state.Failures = 0;
+                    state.LockedUntilUtc = DateTime.UtcNow + PinLockoutDuration;
+                }
+            }
+        }
+
+        // ---- Prompt ----
+
+        private bool TryBeginPromptGuard(out bool replacesSession)
+        {
+            lock (sessionLock)
+            {
+                replacesSession = isHosting;
+                if (isPromptingAuth) return false;
+                isPromptingAuth = true;
+                promptStartedAtUtc = DateTime.UtcNow;
+                return true;
+            }
+        }
+
+        private void EndPromptGuard()
+        {
+            lock (sessionLock)
+            {
+                isPromptingAuth = false;
+                promptStartedAtUtc = DateTime.MinValue;
+            }
+        }
+
+        private Task<bool> PromptUserForConnectionAsync(string text)
+        {
+            return Task.FromResult(false);
+        }
+
+        // ---- Stato della sessione ----
+
+        /// <summary>
+        /// Fa della sessione indicata quella attiva; una sessione diversa già attiva riceve
+        /// SESSION_REPLACED e viene chiusa.
+        /// </summary>
+        private void ClaimOrReplaceActiveSession(string token, string requesterId, SessionCipher cipher, bool pinAuthorized,
+            TcpClient tcpClient, BinaryWriter tcpWriter, object tcpWriteLock, CancellationTokenSource streamCts)
+        {
+            TcpClient oldTcp = null;
+            BinaryWriter oldWriter = null;
+            object oldLock = null;
+            SessionCipher oldCipher = null;
+            string oldClientId = null;
+            CancellationTokenSource oldCts = null;
+            lock (sessionLock)
+            {
+                if (isHosting && activeSessionCipher != null && !ReferenceEquals(activeSessionCipher, cipher))
+                {
+                    oldTcp = activeTcpSessionClient;
+                    oldWriter = activeTcpSessionWriter;
+                    oldLock = activeTcpSessionWriteLock;
+                    oldCipher = activeSessionCipher;
+                    oldClientId = connectedClientId;
+                    oldCts = activeTcpStreamCts;
+                }
+                isHosting = true;
+                activeSessionToken = token;
+                activeSessionCipher = cipher;
+                activeSessionPinAuthorized = pinAuthorized;
+                activeTcpSessionClient = tcpClient;
+                activeTcpSessionWriter = tcpWriter;
+                activeTcpSessionWriteLock = tcpWriteLock;
+                activeTcpStreamCts = streamCts;
+                connectedClientId = requesterId;
+                Interlocked.Exchange(ref lastSessionActivityTicks, DateTime.UtcNow.Ticks);
+                if (activeSessionMutex == null) activeSessionMutex = BelreNorServiceManager.CreateActiveSessionMutex();
+            }
+            if (oldCipher != null)
+            {
+                try { if (oldCts != null && !ReferenceEquals(oldCts, streamCts)) oldCts.Cancel(); } catch { }
+                Forget(NotifyReplacedSessionAsync(oldTcp, oldWriter, oldLock, oldCipher, oldClientId));
+            }
+        }
+
+        /// <summary>Torna allo stato pronto; va chiamato con sessionLock preso.</summary>
+        private void ResetSessionStateUnlocked()
+        {
+            isHosting = false;
+            activeSessionToken = "";
+            activeSessionPinAuthorized = false;
+            try { if (activeTcpStreamCts != null) activeTcpStreamCts.Cancel(); } catch { }
+            try { if (activeTcpSessionClient != null) activeTcpSessionClient.Close(); } catch { }
+            try { if (activeSessionCipher != null) activeSessionCipher.Dispose(); } catch { }
+            activeTcpStreamCts = null;
+            activeTcpSessionClient = null;
+            activeTcpSessionWriter = null;
+            activeTcpSessionWriteLock = null;
+            activeSessionCipher = null;
+            connectedClientId = "";
+            hostClientSupportsFrameAck = false;
+            MqttClient streamClient = activeMqttStreamClient;
+            activeMqttStreamClient = null;
+            if (streamClient != null && !ReferenceEquals(streamClient, mqttClient))
+            {
+                try { streamClient.Dispose(); } catch { }
+            }
+            if (activeSessionMutex != null)
+            {
+                try { activeSessionMutex.Dispose(); } catch { }
+                activeSessionMutex = null;
+            }
+        }
+
+        /// <summary>Azzera ciò che una sessione precedente ha negoziato (ack dei frame, file, appunti).</summary>
+        private void ResetHostSessionFeatures()
+        {
+            hostClientSupportsFrameAck = false;
+            hostClientSupportsBinaryChunks = false;
+            hostClientSupportsDeflateChunks = false;
+            Interlocked.Exchange(ref hostSentFrameSeq, 0);
+            Interlocked.Exchange(ref hostAckedFrameSeq, 0);
+            hostFileAbortRequested = false;
+            hostLastAckToken = int.MinValue;
+            Interlocked.Exchange(ref hostMaxContiguousDownloadAck, -1);
+            hostLastSyncedClipText = "";
+            hostLastSyncedClipFilesSig = "";
+            forceFullFrameRefresh = true;
+        }
+
+        /// <summary>Chiude una sessione rimasta muta oltre StaleSessionTimeoutMs e torna pronto.</summary>
+        private void ReclaimStaleSessionIfDead()
+        {
+            bool reclaimed = false;
+            lock (sessionLock)
+            {
+                long last = Interlocked.Read(ref lastSessionActivityTicks);
+                if (isHosting && (DateTime.UtcNow.Ticks - last) / TimeSpan.TicksPerMillisecond > StaleSessionTimeoutMs)
+                {
+                    ResetSessionStateUnlocked();
+                    reclaimed = true;
+                }
+            }
+            if (reclaimed) UpdateHostStatus("Stato: Pronto", Color.Green);
+        }
+
+        private string EffectiveVisibleId()
+        {
+            return myId ?? "";
+        }
+
+        private int ReadAgentHeartbeatPid()
+        {
+            return 0;
+        }
+
+        /// <summary>IPv4 delle interfacce attive (non loopback), separati da virgola, per il passaggio in LAN.</summary>
+        private static string GetCandidateLocalIPv4Csv()
+        {
+            var ips = new List<string>();
+            try
+            {
+                foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                    foreach (UnicastIPAddressInformation info in nic.GetIPProperties().UnicastAddresses)
+                    {
+                        if (info.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(info.Address)
+                            && !ips.Contains(info.Address.ToString()))
+                            ips.Add(info.Address.ToString());
+                    }
+                }
+            }
+            catch { }
+            return string.Join(",", ips);
+        }
+
+        // ---- Membri dei trasporti e delle funzioni di sessione ----
+
+        private void StartTcpListener(CancellationToken token)
+        {
+        }
+
+        private void HandleTcpHostSession(TcpClient client)
+        {
+            try { client.Close(); } catch { }
+        }
+
+        private void StreamScreenMqtt(string requesterId, string token, SessionCipher cipher)
+        {
+        }
+
+        private void GetHostScreenBounds(out int width, out int height)
+        {
+            width = 1920;
+            height = 1080;
+        }
+
+        private static List<DirtyGridRect> MergeDirtyMaskToRects(bool[] mask, int width, int height, int maxSpanCols, int maxSpanRows)
+        {
+            throw new NotImplementedException();
+        }
+
+        private static void AdvanceHostMaxInt(ref int target, int value)
+        {
+            int current;
+            while ((current = Volatile.Read(ref target)) < value)
+            {
+                if (Interlocked.CompareExchange(ref target, value, current) == current) return;
+            }
+        }
+
+        private void AbortAndCleanupHostReceiveStream()
+        {
+        }
+
+        private void RunHostFileOpForPath(string path, Action<string> op)
+        {
+            op(path);
+        }
+
+        private void PollAndSendHostClipboardIfChanged(BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
+        {
+        }
+
+        private Stream OpenHostIncomingVirtualStreamFromClient(string clientId, int entryIndex, long offset)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace BelreNor
+{
+    /// <summary>
+    /// MAC del PIN, codice di verifica del prompt e utilità di confronto per l'handshake di
+    /// sessione. Host e client calcolano gli stessi valori dagli stessi campi.
+    /// </summary>
+    internal static class SessionCrypto
+    {
+        // Prima metà del seme di trasporto; la seconda è BelreNorApp.TransportSeedB.
+        private static readonly byte[] TransportSeedA =
+        {
+            0x5e, 0x0b, 0x91, 0xc4, 0x27, 0xd8, 0x3a, 0x6f, 0xe2, 0x14, 0x88, 0x4d, 0xb7, 0x20, 0x9c, 0x51,
+            0x03, 0xfa, 0x6e, 0x35, 0xc9, 0x72, 0x1d, 0xa4, 0x58, 0xeb, 0x0f, 0x96, 0x3c, 0xd1, 0x47, 0x8a,
+        };
+
+        public static byte[] CopyTransportSeedA()
+        {
+            return (byte[])TransportSeedA.Clone();
+        }
+
+        public static string ComputeClientPinMac(string pin, string hostId, string requesterId, string nonce, string clientPubHex, string hostPubHex)
+        {
+            return ComputePinMac("BelreNor-PIN-CLIENT", pin, hostId, requesterId, nonce, clientPubHex, hostPubHex);
+        }
+
+        public static string ComputeHostPinAckMac(string pin, string hostId, string requesterId, string nonce, string clientPubHex, string hostPubHex)
+        {
+            return ComputePinMac("BelreNor-PIN-HOSTACK", pin, hostId, requesterId, nonce, clientPubHex, hostPubHex);
+        }
+
+        // The label makes the client MAC and the host ack two different values over the same fields.
+        private static string ComputePinMac(string label, string pin, string hostId, string requesterId, string nonce, string clientPubHex, string hostPubHex)
+        {
+            string fields = label + "|" + hostId + "|" + requesterId + "|" + nonce + "|" + clientPubHex + "|" + hostPubHex;
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(pin ?? "")))
+                return ToHex(hmac.ComputeHash(Encoding.UTF8.GetBytes(fields)));
+        }
+
+        /// <summary>Codice di sei cifre mostrato da entrambi i lati, ricavato dalle due chiavi pubbliche.</summary>
+        public static string ComputePromptSasCode(string clientPubHex, string hostPubHex)
+        {
+            byte[] hash;
+            using (var sha = SHA256.Create())
+                hash = sha.ComputeHash(Encoding.UTF8.GetBytes("BelreNor-SAS|" + clientPubHex + "|" + hostPubHex));
+            uint value = ((uint)hash[0] << 24 | (uint)hash[1] << 16 | (uint)hash[2] << 8 | hash[3]) % 1000000u;
+            return value.ToString("000 000");
+        }
+
+        public static bool ConstantTimeBytesEquals(byte[] a, int aOff, byte[] b, int bOff, int count)
+        {
+            if (a == null || b == null || count < 0) return false;
+            if (aOff < 0 || bOff < 0 || aOff + count > a.Length || bOff + count > b.Length) return false;
+            int diff = 0;
+            for (int i = 0; i < count; i++) diff |= a[aOff + i] ^ b[bOff + i];
+            return diff == 0;
+        }
+
+        /// <summary>Null quando il testo non è esadecimale a coppie.</summary>
+        public static byte[] HexToBytes(string hex)
+        {
+            if (hex == null || hex.Length % 2 != 0) return null;
+            byte[] result = new byte[hex.Length / 2];
+            for (int i = 0; i < result.Length; i++)
+            {
+                int hi = HexValue(hex[2 * i]), lo = HexValue(hex[2 * i + 1]);
+                if (hi < 0 || lo < 0) return null;
+                result[i] = (byte)((hi << 4) | lo);
+            }
+            return result;
+        }
+
+        internal static string ToHex(byte[] data)
+        {
+            var sb = new StringBuilder(data.Length * 2);
+            foreach (byte b in data) sb.Append(b.ToString("x2"));
+            return sb.ToString();
+        }
+
+        private static int HexValue(char c)
+        {
+            if (c >= '0' && c <= '9') return c - '0';
+            if (c >= 'a' && c <= 'f') return c - 'a' + 10;
+            if (c >= 'A' && c <= 'F') return c - 'A' + 10;
+            return -1;
+        }
+
+        public static bool VerifyOperatorHandshake(string channel, string hostId, string requesterId, string clientPubHex, string operatorToken, string operatorSignature)
+        {
+            // Nessuna chiave del servizio di accesso ancora: nessuna firma è valida.
+            return false;
+        }
+    }
+}
