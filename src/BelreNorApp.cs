@@ -517,8 +517,9 @@ namespace BelreNor
                 }
             }
 
-            // With no switch and no interactive desktop, the process runs as a service.
-            if (!Environment.UserInteractive)
+            // With no switch and no interactive desktop, the process runs as a service. Mono
+            // always reports a non-interactive process, so there the window opens instead.
+            if (!Environment.UserInteractive && Type.GetType("Mono.Runtime") == null)
             {
                 // Sessione non interattiva (es. avvio da SCM): esegue come servizio.
                 System.ServiceProcess.ServiceBase.Run(new BelreNorWindowsService());
