@@ -27,7 +27,7 @@ namespace BelreNor
             pnlLocalCard = new Panel { Location = new Point(16, 16), Size = new Size(348, 168), BackColor = Color.White };
             pnlLocalCard.Paint += (s, e) => PaintAccentCard(pnlLocalCard, e, AccentColor);
             lblLocalCardTitle = new Label { Text = "Il tuo ID", Location = new Point(14, 14), AutoSize = true, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(51, 65, 85) };
-            txtYourAddress = new TextBox { Location = new Point(14, 34), Width = 318, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font("Segoe UI", 18F, FontStyle.Bold), ForeColor = AccentColor };
+            txtYourAddress = new TextBox { Location = new Point(14, 34), Width = 318, ReadOnly = true, TabStop = false, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font("Segoe UI", 18F, FontStyle.Bold), ForeColor = AccentColor };
             lblHostPin = new Label { Text = "PIN di accesso", Location = new Point(14, 78), AutoSize = true, Font = uiFont };
             txtHostPin = new TextBox { Location = new Point(14, 98), Width = 216, UseSystemPasswordChar = true, Font = uiFont };
             btnToggleHostPin = new Button { Location = new Point(236, 97), Size = new Size(32, 25), Image = eyeShowBitmap, FlatStyle = FlatStyle.Flat };
