@@ -260,11 +260,6 @@ namespace BelreNor
             return myId ?? "";
         }
 
-        private int ReadAgentHeartbeatPid()
-        {
-            return 0;
-        }
-
         /// <summary>IPv4 delle interfacce attive (non loopback), separati da virgola, per il passaggio in LAN.</summary>
         private static string GetCandidateLocalIPv4Csv()
         {
