@@ -257,6 +257,8 @@ namespace BelreNor
         /// </summary>
         internal void GracefulShutdownHost()
         {
+            // The client is told SESSION_ENDED before the cancel, which ends the agent's MQTT link.
+            NotifyActiveClientSessionEndedAndClose();
             try { appCts.Cancel(); } catch { }
             if (isAgentMode)
             {
@@ -441,6 +443,7 @@ namespace BelreNor
             trayNotifyIcon.DoubleClick += (s, e) => RestoreMainWindowFromTray();
 
             ScheduleTrayIconClockPromotion();
+            Forget(PromoteTrayIconNextToClockThenRetryIfNeededAsync(appCts.Token));
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -76,8 +77,116 @@ namespace BelreNor
             Forget(client.PublishAsync(topic, Encoding.UTF8.GetBytes(text ?? "")));
         }
 
+        /// <summary>
+        /// Messaggi sul topic dell'host: richiesta di sfida PIN, richiesta di connessione, oppure
+        /// pacchetto cifrato della sessione relay attiva.
+        /// </summary>
         private void HandleMessage(string topic, byte[] payload)
         {
+            if (payload == null || payload.Length == 0) return;
+            if (StartsWithAscii(payload, "CHAL_REQ:"))
+            {
+                HandlePinChallengeRequest(Encoding.UTF8.GetString(payload));
+                return;
+            }
+            if (StartsWithAscii(payload, "CONN_REQ:"))
+            {
+                // The read loop must not wait for the PIN pause or the prompt.
+                Forget(HandleMqttConnectRequestAsync(Encoding.UTF8.GetString(payload)));
+                return;
+            }
+            SessionCipher cipher;
+            string token;
+            lock (sessionLock)
+            {
+                if (!isHosting || activeSessionCipher == null) return;
+                cipher = activeSessionCipher;
+                token = activeSessionToken;
+            }
+            byte innerTag;
+            byte[] plain;
+            // Anything that does not open with the session keys is dropped.
+            if (!cipher.TryDecrypt(payload, out innerTag, out plain)) return;
+            HandleSessionPacket(innerTag, plain, token, null, null, cipher);
+        }
+
+        private static bool StartsWithAscii(byte[] payload, string prefix)
+        {
+            if (payload.Length < prefix.Length) return false;
+            for (int i = 0; i < prefix.Length; i++)
+                if (payload[i] != prefix[i]) return false;
+            return true;
+        }
+
+        /// <summary>
+        /// CHAL_REQ:requesterId:clientPubHex. L'host crea la sua coppia di chiavi, il nonce e il
+        /// segreto condiviso, li tiene per 60 secondi e risponde PIN_CHAL:hostId:nonce:hostPubHex.
+        /// </summary>
+        private void HandlePinChallengeRequest(string msg)
+        {
+            string[] parts = msg.Split(':');
+            if (parts.Length < 3) return;
+            string requesterId = parts[1].Trim();
+            string clientPubHex = parts[2].Trim();
+            if (!IsStrictNineDigitId(requesterId)) return;
+            var challenge = new PendingChallenge
+            {
+                Nonce = SecurityHelper.GenerateRandomHex(16),
+                ClientPubHex = clientPubHex,
+                ExpiresUtc = DateTime.UtcNow.AddSeconds(60),
+            };
+            try
+            {
+                using (EcdhKeyPair keyPair = new EcdhKeyPair())
+                {
+                    challenge.HostPubHex = keyPair.PublicHex;
+                    challenge.SharedSecret = keyPair.DeriveSharedSecret(clientPubHex);
+                }
+            }
+            catch
+            {
+                return;
+            }
+            lock (challengeLock)
+            {
+                PendingChallenge previous;
+                if (pendingChallenges.TryGetValue(requesterId, out previous) && previous.SharedSecret != null)
+                    Array.Clear(previous.SharedSecret, 0, previous.SharedSecret.Length);
+                pendingChallenges[requesterId] = challenge;
+            }
+            SendMqttMessage("belrenor/room/" + requesterId + "/client", "PIN_CHAL:" + myId + ":" + challenge.Nonce + ":" + challenge.HostPubHex);
+        }
+
+        /// <summary>
+        /// Un pacchetto decifrato della sessione attiva. Via relay (nessun writer TCP) un testo
+        /// vale solo se porta il token di sessione: token|comando.
+        /// </summary>
+        private void HandleSessionPacket(byte innerTag, byte[] plain, string relayToken, BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
+        {
+            if (innerTag != 1) return;
+            string text = Encoding.UTF8.GetString(plain);
+            if (tcpWriter == null)
+            {
+                int bar = text.IndexOf('|');
+                if (bar <= 0 || !SecurityHelper.ConstantTimeEquals(text.Substring(0, bar), relayToken)) return;
+                text = text.Substring(bar + 1);
+            }
+            Interlocked.Exchange(ref lastSessionActivityTicks, DateTime.UtcNow.Ticks);
+            HandleSessionCommand(text, tcpWriter, tcpLock, cipher);
+        }
+
+        /// <summary>
+        /// Comandi di testo della sessione, uguali per relay e TCP (tabella "Messaggi" del
+        /// README). PING tiene viva la sessione e non ha risposta.
+        /// </summary>
+        private void HandleSessionCommand(string text, BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
+        {
+            string[] parts = text.Split('|');
+            switch (parts[0])
+            {
+                case "PING":
+                    break;
+            }
         }
 
         // ---- PIN ----
@@ -144,9 +253,69 @@ namespace BelreNor
             }
         }
 
+        private const int PromptTimeoutSeconds = 30;
+
+        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool WTSSendMessage(IntPtr hServer, int sessionId, string pTitle, int titleLength,
+            string pMessage, int messageLength, int style, int timeout, out int pResponse, bool bWait);
+
+        [DllImport("kernel32.dll")]
+        private static extern int WTSGetActiveConsoleSessionId();
+
+        /// <summary>
+        /// Chiede all'utente se consentire la connessione: nella finestra un dialogo Consenti /
+        /// Rifiuta, nell'agente il messaggio di Windows nella sessione console attiva. Senza
+        /// risposta entro il tempo limite, o dove il sistema non offre il messaggio, la risposta è no.
+        /// </summary>
         private Task<bool> PromptUserForConnectionAsync(string text)
         {
-            return Task.FromResult(false);
+            string title = "Richiesta di connessione - " + BelreNorServiceManager.GetInstalledAppDisplayName();
+            string body = text + "\n\nConsentire il controllo di questo computer?";
+            if (isAgentMode)
+            {
+                return Task.Run(() =>
+                {
+                    try
+                    {
+                        int response;
+                        // MB_YESNO | MB_ICONQUESTION | MB_TOPMOST | MB_SETFOREGROUND; IDYES is 6.
+                        return WTSSendMessage(IntPtr.Zero, WTSGetActiveConsoleSessionId(), title, title.Length * 2,
+                            body, body.Length * 2, 0x4 | 0x20 | 0x40000 | 0x10000, PromptTimeoutSeconds, out response, true) && response == 6;
+                    }
+                    catch
+                    {
+                        return false;
+                    }
+                });
+            }
+            var answer = new TaskCompletionSource<bool>();
+            try
+            {
+                BeginInvoke(new MethodInvoker(() => answer.TrySetResult(ShowConnectionPrompt(title, body))));
+            }
+            catch
+            {
+                answer.TrySetResult(false);
+            }
+            return answer.Task;
+        }
+
+        private static bool ShowConnectionPrompt(string title, string body)
+        {
+            using (var dialog = new Form { Text = title, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, TopMost = true, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(380, 150) })
+            using (var timer = new System.Windows.Forms.Timer { Interval = PromptTimeoutSeconds * 1000 })
+            {
+                var label = new Label { Text = body, Location = new Point(14, 12), Size = new Size(352, 88) };
+                var allow = new Button { Text = "Consenti", DialogResult = DialogResult.Yes, Location = new Point(194, 108), Size = new Size(84, 30) };
+                var refuse = new Button { Text = "Rifiuta", DialogResult = DialogResult.No, Location = new Point(284, 108), Size = new Size(84, 30) };
+                dialog.Controls.AddRange(new Control[] { label, allow, refuse });
+                dialog.AcceptButton = allow;
+                dialog.CancelButton = refuse;
+                ApplyAppIcon(dialog);
+                timer.Tick += (s, e) => dialog.DialogResult = DialogResult.No;
+                timer.Start();
+                return dialog.ShowDialog() == DialogResult.Yes;
+            }
         }
 
         // ---- Stato della sessione ----

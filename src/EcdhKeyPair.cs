@@ -18,7 +18,7 @@ namespace BelreNor
     internal sealed class EcdhKeyPair : IDisposable
     {
         private static readonly X9ECParameters Curve = NistNamedCurves.GetByName("P-256");
-        private static readonly ECDomainParameters Domain = new ECDomainParameters(Curve.Curve, Curve.G, Curve.N, Curve.H);
+        internal static readonly ECDomainParameters Domain = new ECDomainParameters(Curve.Curve, Curve.G, Curve.N, Curve.H);
         private static readonly byte[] BlobHeader = { 0x45, 0x43, 0x4B, 0x31, 0x20, 0x00, 0x00, 0x00 };
 
         private ECPrivateKeyParameters privateKey;

@@ -1,6 +1,9 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
 
 namespace BelreNor
 {
@@ -88,10 +91,39 @@ namespace BelreNor
             return -1;
         }
 
+        // Chiave pubblica P-256 (X || Y) del servizio di accesso che firma gli operatori.
+        private const string SignInServicePublicKeyHex =
+            "027d25de2ff9d96db8a0205d929b03201ad5bd3c8d69dc380732edcec63a9e4b" +
+            "89459181bc26750de6e564f40eedb6a638c5f11c020095116dcb5491784eb8a1";
+
+        /// <summary>Testo firmato dal servizio di accesso per una richiesta con prompt.</summary>
+        internal static byte[] OperatorHandshakeDigest(string channel, string hostId, string requesterId, string clientPubHex, string operatorToken)
+        {
+            using (var sha = SHA256.Create())
+                return sha.ComputeHash(Encoding.UTF8.GetBytes("BelreNor-OPERATOR|" + channel + "|" + hostId + "|" + requesterId + "|" + clientPubHex + "|" + operatorToken));
+        }
+
+        /// <summary>
+        /// Vero solo se operatorSignature (r || s in esadecimale, 64 byte) è la firma ECDSA del
+        /// servizio di accesso sui campi dell'handshake di questo canale.
+        /// </summary>
         public static bool VerifyOperatorHandshake(string channel, string hostId, string requesterId, string clientPubHex, string operatorToken, string operatorSignature)
         {
-            // Nessuna chiave del servizio di accesso ancora: nessuna firma è valida.
-            return false;
+            byte[] signature = HexToBytes(operatorSignature);
+            if (string.IsNullOrEmpty(operatorToken) || signature == null || signature.Length != 64) return false;
+            try
+            {
+                byte[] key = HexToBytes(SignInServicePublicKeyHex);
+                var q = EcdhKeyPair.Domain.Curve.ValidatePoint(new BigInteger(1, key, 0, 32), new BigInteger(1, key, 32, 32));
+                var verifier = new ECDsaSigner();
+                verifier.Init(false, new ECPublicKeyParameters(q, EcdhKeyPair.Domain));
+                return verifier.VerifySignature(OperatorHandshakeDigest(channel, hostId, requesterId, clientPubHex, operatorToken),
+                    new BigInteger(1, signature, 0, 32), new BigInteger(1, signature, 32, 32));
+            }
+            catch
+            {
+                return false;
+            }
         }
     }
 }

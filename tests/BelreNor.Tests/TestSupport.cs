@@ -44,3 +44,25 @@ namespace BelreNor.Tests
         }
     }
 }
+
+namespace BelreNor.Tests
+{
+    internal static class TestHost
+    {
+        /// <summary>An agent (no window) with the given service PIN, registered on the broker.</summary>
+        public static BelreNorApp StartAgent(string servicePin)
+        {
+            HostConfig.SaveServicePin(servicePin);
+            var agent = new BelreNorApp(true);
+            if (!Priv.WaitUntil(() => Priv.Get<bool>(agent, "hostMqttSubscribed"), 20000))
+                throw new TimeoutException("host never subscribed");
+            return agent;
+        }
+
+        public static void Stop(BelreNorApp host)
+        {
+            host.GracefulShutdownHost();
+            HostConfig.SaveServicePin("");
+        }
+    }
+}
