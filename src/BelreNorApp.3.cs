@@ -538,22 +538,7 @@ namespace BelreNor
         private void AcceptConnection(string requesterId, bool pinAuthorized, SessionCipher cipher, string hostAckMac, string promptNonce, string promptHostPubHex)
         {
             string sessionToken = SecurityHelper.GenerateRandomHex(16);
-            ClaimOrReplaceActiveSession(sessionToken, requesterId, cipher, pinAuthorized,
-                null, null, null, null);
-            ResetHostSessionFeatures();
-
-            UpdateHostStatus("Stato: Sessione attiva (Internet - " + FormatId(requesterId) + ")", Color.OrangeRed);
-
-            int width, height;
-            GetHostScreenBounds(out width, out height);
-            sessionScreenWidth = width;
-            sessionScreenHeight = height;
-
-            // Capability flag 1 when running in agent mode or elevated
-            string hostCaps = (isAgentMode || IsRunAsAdmin()) ? "1" : "0";
-            string localIps = GetCandidateLocalIPv4Csv();
-            string payload = width + ":" + height + ":" + hostCaps + ":" + sessionToken + (string.IsNullOrEmpty(localIps) ? "" : ":" + localIps);
-            string encryptedPayload = Convert.ToBase64String(cipher.EncryptString(0, payload));
+            string encryptedPayload = ClaimSessionAndEncryptAccept(sessionToken, requesterId, pinAuthorized, cipher, null, null, null, null, "Internet");
 
             string topic = "belrenor/room/" + requesterId + "/client";
             // A PIN-authorized session is acknowledged with a MAC. Otherwise the client is shown a
@@ -568,6 +553,31 @@ namespace BelreNor
             }
 
             Forget(Task.Run(() => StreamScreenMqtt(requesterId, sessionToken, cipher)));
+        }
+
+        /// <summary>
+        /// Claims the session for either transport and gives the encrypted accept payload:
+        /// width:height:caps:token, followed by :local IPv4 list when any exist.
+        /// </summary>
+        private string ClaimSessionAndEncryptAccept(string sessionToken, string requesterId, bool pinAuthorized, SessionCipher cipher,
+            TcpClient tcpClient, BinaryWriter tcpWriter, object tcpLock, CancellationTokenSource streamCts, string transportLabel)
+        {
+            ClaimOrReplaceActiveSession(sessionToken, requesterId, cipher, pinAuthorized,
+                tcpClient, tcpWriter, tcpLock, streamCts);
+            ResetHostSessionFeatures();
+
+            UpdateHostStatus("Stato: Sessione attiva (" + transportLabel + " - " + FormatId(requesterId) + ")", Color.OrangeRed);
+
+            int width, height;
+            GetHostScreenBounds(out width, out height);
+            sessionScreenWidth = width;
+            sessionScreenHeight = height;
+
+            // Capability flag 1 when running in agent mode or elevated
+            string hostCaps = (isAgentMode || IsRunAsAdmin()) ? "1" : "0";
+            string localIps = GetCandidateLocalIPv4Csv();
+            string payload = width + ":" + height + ":" + hostCaps + ":" + sessionToken + (string.IsNullOrEmpty(localIps) ? "" : ":" + localIps);
+            return Convert.ToBase64String(cipher.EncryptString(0, payload));
         }
 
         /// <summary>

@@ -222,51 +222,9 @@ namespace BelreNor
                 if (ch == null)
                     return;
 
-                bool pinOk = false;
-                SessionCipher cipher = null;
-                string ackMac = "";
-                string currentPin = GetCurrentHostPin();
-                try
-                {
-                    if (ch.SharedSecret != null)
-                    {
-                        string matchedPin = "";
-                        if (!string.IsNullOrEmpty(currentPin))
-                        {
-                            string expectedMac = SessionCrypto.ComputeClientPinMac(currentPin, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex);
-                            if (SecurityHelper.ConstantTimeEquals(providedMac, expectedMac))
-                            {
-                                pinOk = true;
-                                matchedPin = currentPin;
-                            }
-                        }
-                        // The elevation-ticket fallback applies only in agent mode or when
-                        // elevated. A matching ticket is consumed, so it admits one session only.
-                        if (!pinOk && (isAgentMode || IsRunAsAdmin()))
-                        {
-                            string ticket;
-                            if (HostConfig.TryMatchAndConsumeElevationTicket(
-                                candidate => SecurityHelper.ConstantTimeEquals(providedMac, SessionCrypto.ComputeClientPinMac(candidate, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex)),
-                                out ticket))
-                            {
-                                pinOk = true;
-                                matchedPin = ticket;
-                            }
-                        }
-                        if (pinOk)
-                        {
-                            cipher = SessionCipher.Create(true, ch.SharedSecret, ch.Nonce, ch.ClientPubHex, ch.HostPubHex, matchedPin);
-                            ackMac = SessionCrypto.ComputeHostPinAckMac(matchedPin, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex);
-                        }
-                    }
-                }
-                finally
-                {
-                    // The shared secret is cleared on every path, including after the cipher has
-                    // been created from it.
-                    if (ch.SharedSecret != null)
-                        Array.Clear(ch.SharedSecret, 0, ch.SharedSecret.Length);
-                }
+                SessionCipher cipher;
+                string ackMac;
+                bool pinOk = TryAuthorizePin(ch, requesterId, providedMac, out cipher, out ackMac);
                 RecordPinAuthResult(rateKey, pinOk);
                 if (!pinOk)
                 {
@@ -289,72 +247,137 @@ namespace BelreNor
                 string operatorSignature = parts[5].Trim();
                 if (!SessionCrypto.VerifyOperatorHandshake("MQTT", myId, requesterId, clientPubHex, operatorToken, operatorSignature))
                     return;
-                byte[] clientPub = SessionCrypto.HexToBytes(clientPubHex);
-                // The client public key must decode to exactly 72 bytes; anything else is dropped
-                // silently.
-                if (clientPub == null || clientPub.Length != 72)
+                Tuple<SessionCipher, string, string> prompt = await RunConnectionPromptAsync(requesterId, clientPubHex, text => SendMqttMessage(replyTopic, text));
+                if (prompt == null)
                     return;
-                // When the secure or login desktop is active no one can answer the prompt, so only
-                // PIN access is allowed there.
-                if (isAgentMode && DesktopHelper.IsSecureOrLoginDesktopActive())
+                AcceptConnection(requesterId, false, prompt.Item1, null, prompt.Item2, prompt.Item3);
+            }
+        }
+
+        /// <summary>
+        /// Checks the client's PIN MAC against the live challenge (or, in agent mode or elevated,
+        /// against the elevation ticket) and builds the session cipher and ack MAC when it matches.
+        /// </summary>
+        private bool TryAuthorizePin(PendingChallenge ch, string requesterId, string providedMac, out SessionCipher cipher, out string ackMac)
+        {
+            bool pinOk = false;
+            cipher = null;
+            ackMac = "";
+            string currentPin = GetCurrentHostPin();
+            try
+            {
+                if (ch.SharedSecret != null)
                 {
-                    SendMqttMessage(replyTopic, "CONN_REJ:LOCKED_PIN_REQUIRED");
-                    return;
-                }
-                bool replacesSession;
-                // Only one prompt may be pending at a time; replacesSession is used to warn the
-                // user in the prompt that the current session will be dropped.
-                if (!TryBeginPromptGuard(out replacesSession))
-                {
-                    SendMqttMessage(replyTopic, "CONN_REJ:BUSY");
-                    return;
-                }
-                string hostPubHex = "";
-                string nonce = "";
-                SessionCipher cipher = null;
-                byte[] sharedSecret = null;
-                try
-                {
-                    try
+                    string matchedPin = "";
+                    if (!string.IsNullOrEmpty(currentPin))
                     {
-                        using (EcdhKeyPair keyPair = new EcdhKeyPair())
+                        string expectedMac = SessionCrypto.ComputeClientPinMac(currentPin, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex);
+                        if (SecurityHelper.ConstantTimeEquals(providedMac, expectedMac))
                         {
-                            hostPubHex = keyPair.PublicHex;
-                            sharedSecret = keyPair.DeriveSharedSecret(clientPubHex);
+                            pinOk = true;
+                            matchedPin = currentPin;
                         }
                     }
-                    catch
+                    // The elevation-ticket fallback applies only in agent mode or when
+                    // elevated. A matching ticket is consumed, so it admits one session only.
+                    if (!pinOk && (isAgentMode || IsRunAsAdmin()))
                     {
-                        SendMqttMessage(replyTopic, "CONN_REJ:AUTH_REQUIRED");
-                        return;
+                        string ticket;
+                        if (HostConfig.TryMatchAndConsumeElevationTicket(
+                            candidate => SecurityHelper.ConstantTimeEquals(providedMac, SessionCrypto.ComputeClientPinMac(candidate, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex)),
+                            out ticket))
+                        {
+                            pinOk = true;
+                            matchedPin = ticket;
+                        }
                     }
-                    nonce = SecurityHelper.GenerateRandomHex(16);
-                    // The verification code comes from both public keys, so a key swapped in
-                    // transit shows a different code to each side.
-                    string sasCode = SessionCrypto.ComputePromptSasCode(clientPubHex, hostPubHex);
-                    if (mode == "PROMPT2")
-                        SendMqttMessage(replyTopic, "PROMPT_INFO:" + myId + ":" + nonce + ":" + hostPubHex);
-                    string promptText = "ID remoto " + FormatId(requesterId) + "\nCodice di verifica: " + sasCode;
-                    if (replacesSession)
-                        promptText += " — sostituirà la sessione precedente";
-                    bool accepted = await PromptUserForConnectionAsync(promptText);
-                    if (!accepted)
+                    if (pinOk)
                     {
-                        SendMqttMessage(replyTopic, "CONN_REJ:DECLINED");
-                        return;
+                        cipher = SessionCipher.Create(true, ch.SharedSecret, ch.Nonce, ch.ClientPubHex, ch.HostPubHex, matchedPin);
+                        ackMac = SessionCrypto.ComputeHostPinAckMac(matchedPin, myId, requesterId, ch.Nonce, ch.ClientPubHex, ch.HostPubHex);
                     }
-                    cipher = SessionCipher.Create(true, sharedSecret, nonce, clientPubHex, hostPubHex, "");
                 }
-                finally
-                {
-                    if (sharedSecret != null)
-                        Array.Clear(sharedSecret, 0, sharedSecret.Length);
-                    // The guard is released on every path, including decline and key failure, so
-                    // later prompts are not blocked.
-                    EndPromptGuard();
-                }
-                AcceptConnection(requesterId, false, cipher, null, nonce, hostPubHex);
             }
+            finally
+            {
+                // The shared secret is cleared on every path, including after the cipher has
+                // been created from it.
+                if (ch.SharedSecret != null)
+                    Array.Clear(ch.SharedSecret, 0, ch.SharedSecret.Length);
+            }
+            return pinOk;
+        }
+
+        /// <summary>
+        /// Asks the user about a PROMPT2 request and answers through <paramref name="reply"/>;
+        /// gives the session cipher, nonce and host key when allowed, null otherwise.
+        /// </summary>
+        private async Task<Tuple<SessionCipher, string, string>> RunConnectionPromptAsync(string requesterId, string clientPubHex, Action<string> reply)
+        {
+            byte[] clientPub = SessionCrypto.HexToBytes(clientPubHex);
+            // The client public key must decode to exactly 72 bytes; anything else is dropped
+            // silently.
+            if (clientPub == null || clientPub.Length != 72)
+                return null;
+            // When the secure or login desktop is active no one can answer the prompt, so only
+            // PIN access is allowed there.
+            if (isAgentMode && DesktopHelper.IsSecureOrLoginDesktopActive())
+            {
+                reply("CONN_REJ:LOCKED_PIN_REQUIRED");
+                return null;
+            }
+            bool replacesSession;
+            // Only one prompt may be pending at a time; replacesSession is used to warn the
+            // user in the prompt that the current session will be dropped.
+            if (!TryBeginPromptGuard(out replacesSession))
+            {
+                reply("CONN_REJ:BUSY");
+                return null;
+            }
+            string hostPubHex = "";
+            string nonce = "";
+            SessionCipher cipher = null;
+            byte[] sharedSecret = null;
+            try
+            {
+                try
+                {
+                    using (EcdhKeyPair keyPair = new EcdhKeyPair())
+                    {
+                        hostPubHex = keyPair.PublicHex;
+                        sharedSecret = keyPair.DeriveSharedSecret(clientPubHex);
+                    }
+                }
+                catch
+                {
+                    reply("CONN_REJ:AUTH_REQUIRED");
+                    return null;
+                }
+                nonce = SecurityHelper.GenerateRandomHex(16);
+                // The verification code comes from both public keys, so a key swapped in
+                // transit shows a different code to each side.
+                string sasCode = SessionCrypto.ComputePromptSasCode(clientPubHex, hostPubHex);
+                reply("PROMPT_INFO:" + myId + ":" + nonce + ":" + hostPubHex);
+                string promptText = "ID remoto " + FormatId(requesterId) + "\nCodice di verifica: " + sasCode;
+                if (replacesSession)
+                    promptText += " — sostituirà la sessione precedente";
+                bool accepted = await PromptUserForConnectionAsync(promptText);
+                if (!accepted)
+                {
+                    reply("CONN_REJ:DECLINED");
+                    return null;
+                }
+                cipher = SessionCipher.Create(true, sharedSecret, nonce, clientPubHex, hostPubHex, "");
+            }
+            finally
+            {
+                if (sharedSecret != null)
+                    Array.Clear(sharedSecret, 0, sharedSecret.Length);
+                // The guard is released on every path, including decline and key failure, so
+                // later prompts are not blocked.
+                EndPromptGuard();
+            }
+            return Tuple.Create(cipher, nonce, hostPubHex);
         }
 
         private async Task WaitForHostFrameAckWindowAsync(int maxInFlight, int timeoutMs, Func<bool> canContinue)

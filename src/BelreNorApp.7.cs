@@ -129,6 +129,21 @@ namespace BelreNor
             string requesterId = parts[1].Trim();
             string clientPubHex = parts[2].Trim();
             if (!IsStrictNineDigitId(requesterId)) return;
+            PendingChallenge challenge = CreatePinChallenge(clientPubHex);
+            if (challenge == null) return;
+            lock (challengeLock)
+            {
+                PendingChallenge previous;
+                if (pendingChallenges.TryGetValue(requesterId, out previous) && previous.SharedSecret != null)
+                    Array.Clear(previous.SharedSecret, 0, previous.SharedSecret.Length);
+                pendingChallenges[requesterId] = challenge;
+            }
+            SendMqttMessage("belrenor/room/" + requesterId + "/client", "PIN_CHAL:" + myId + ":" + challenge.Nonce + ":" + challenge.HostPubHex);
+        }
+
+        /// <summary>Chiavi dell'host, nonce e segreto condiviso per la chiave del client; null se la chiave non è valida.</summary>
+        private static PendingChallenge CreatePinChallenge(string clientPubHex)
+        {
             var challenge = new PendingChallenge
             {
                 Nonce = SecurityHelper.GenerateRandomHex(16),
@@ -142,19 +157,12 @@ namespace BelreNor
                     challenge.HostPubHex = keyPair.PublicHex;
                     challenge.SharedSecret = keyPair.DeriveSharedSecret(clientPubHex);
                 }
+                return challenge;
             }
             catch
             {
-                return;
+                return null;
             }
-            lock (challengeLock)
-            {
-                PendingChallenge previous;
-                if (pendingChallenges.TryGetValue(requesterId, out previous) && previous.SharedSecret != null)
-                    Array.Clear(previous.SharedSecret, 0, previous.SharedSecret.Length);
-                pendingChallenges[requesterId] = challenge;
-            }
-            SendMqttMessage("belrenor/room/" + requesterId + "/client", "PIN_CHAL:" + myId + ":" + challenge.Nonce + ":" + challenge.HostPubHex);
         }
 
         /// <summary>
@@ -182,9 +190,23 @@ namespace BelreNor
         private void HandleSessionCommand(string text, BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
         {
             string[] parts = text.Split('|');
+            int number;
             switch (parts[0])
             {
                 case "PING":
+                    break;
+                case "CLIENT_CAPS":
+                    string caps = "," + (parts.Length > 1 ? parts[1] : "") + ",";
+                    hostClientSupportsFrameAck = caps.Contains(",FRAME_ACK,");
+                    hostClientSupportsBinaryChunks = caps.Contains(",BIN_CHUNKS,");
+                    hostClientSupportsDeflateChunks = caps.Contains(",DEFLATE,");
+                    break;
+                case "FRAME_ACK":
+                    if (parts.Length > 1 && int.TryParse(parts[1], out number))
+                    {
+                        AdvanceHostMaxInt(ref hostAckedFrameSeq, number);
+                        hostFrameAckEvent.Set();
+                    }
                     break;
             }
         }
@@ -451,30 +473,6 @@ namespace BelreNor
         }
 
         // ---- Membri dei trasporti e delle funzioni di sessione ----
-
-        private void StartTcpListener(CancellationToken token)
-        {
-        }
-
-        private void HandleTcpHostSession(TcpClient client)
-        {
-            try { client.Close(); } catch { }
-        }
-
-        private void StreamScreenMqtt(string requesterId, string token, SessionCipher cipher)
-        {
-        }
-
-        private void GetHostScreenBounds(out int width, out int height)
-        {
-            width = 1920;
-            height = 1080;
-        }
-
-        private static List<DirtyGridRect> MergeDirtyMaskToRects(bool[] mask, int width, int height, int maxSpanCols, int maxSpanRows)
-        {
-            throw new NotImplementedException();
-        }
 
         private static void AdvanceHostMaxInt(ref int target, int value)
         {

@@ -13,7 +13,7 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/8883) 2>/dev/null; then
 fi
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 results=$(mktemp)
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/BelreNor.Tests/bin/Debug/net48/BelreNor.Tests.dll -parallel none -noshadow -xml "$results"
 rc=$?
 [ -n "$broker" ] && kill "$broker"

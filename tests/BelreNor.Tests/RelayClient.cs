@@ -49,16 +49,25 @@ namespace BelreNor.Tests
             return payload == null ? null : Encoding.UTF8.GetString(payload);
         }
 
-        /// <summary>The next session packet the client's cipher opens, as tag and text.</summary>
+        /// <summary>The next text packet (tag 1) the client's cipher opens, as tag and text; frames are skipped.</summary>
         public string NextSession(int timeoutMs, SessionCipher cipher = null)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            byte tag;
+            byte[] plain;
+            while ((plain = NextPacket((int)Math.Max(0, (end - DateTime.UtcNow).TotalMilliseconds), out tag, cipher)) != null)
+                if (tag != BelreNorProtocol.VideoFrameTag) return tag + ":" + Encoding.UTF8.GetString(plain);
+            return null;
+        }
+
+        public byte[] NextPacket(int timeoutMs, out byte tag, SessionCipher cipher = null)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            tag = 0;
             while (DateTime.UtcNow < end)
             {
-                byte[] payload = NextRaw(100);
-                byte tag; byte[] plain;
-                if (payload != null && (cipher ?? Cipher).TryDecrypt(payload, out tag, out plain))
-                    return tag + ":" + Encoding.UTF8.GetString(plain);
+                byte[] payload = NextRaw(100), plain;
+                if (payload != null && (cipher ?? Cipher).TryDecrypt(payload, out tag, out plain)) return plain;
             }
             return null;
         }
