@@ -171,6 +171,8 @@ namespace BelreNor
         /// </summary>
         private void HandleSessionPacket(byte innerTag, byte[] plain, string relayToken, BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
         {
+            // A file chunk carries its own token on the relay.
+            if (innerTag == 3) HandleHostBinaryFileChunk(plain, tcpWriter == null, relayToken, tcpWriter, tcpLock, cipher);
             if (innerTag != 1) return;
             string text = Encoding.UTF8.GetString(plain);
             if (tcpWriter == null)
@@ -200,6 +202,14 @@ namespace BelreNor
                     hostClientSupportsFrameAck = caps.Contains(",FRAME_ACK,");
                     hostClientSupportsBinaryChunks = caps.Contains(",BIN_CHUNKS,");
                     hostClientSupportsDeflateChunks = caps.Contains(",DEFLATE,");
+                    break;
+                case "LIST_DIR":
+                case "FILE_GET":
+                case "FILE_ACK":
+                case "FILE_ABORT":
+                case "FILE_PUT":
+                case "FILE_PUT_END":
+                    HandleHostFileCommand(parts[0], text.Substring(Math.Min(text.Length, parts[0].Length + 1)), tcpWriter, tcpLock, cipher);
                     break;
                 case "FRAME_ACK":
                     if (parts.Length > 1 && int.TryParse(parts[1], out number))
@@ -481,15 +491,6 @@ namespace BelreNor
             {
                 if (Interlocked.CompareExchange(ref target, value, current) == current) return;
             }
-        }
-
-        private void AbortAndCleanupHostReceiveStream()
-        {
-        }
-
-        private void RunHostFileOpForPath(string path, Action<string> op)
-        {
-            op(path);
         }
 
         private void PollAndSendHostClipboardIfChanged(BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)

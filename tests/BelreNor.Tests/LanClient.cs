@@ -60,13 +60,18 @@ namespace BelreNor.Tests
         /// <summary>The next framed packet as tag and text, frames skipped unless asked for; null when the host closed the socket.</summary>
         public string NextSession(bool frames = false)
         {
-            while (true)
-            {
-                byte[] packet = SessionCipher.ReadFramedPacket(Tcp.GetStream(), SessionCipher.MaxFramedPacketBytes);
-                byte tag; byte[] plain;
-                if (packet == null || !Cipher.TryDecrypt(packet, out tag, out plain)) return null;
+            byte tag;
+            byte[] plain;
+            while ((plain = NextPacket(out tag)) != null)
                 if (frames || tag != BelreNorProtocol.VideoFrameTag) return tag + ":" + Encoding.UTF8.GetString(plain);
-            }
+            return null;
+        }
+
+        public byte[] NextPacket(out byte tag)
+        {
+            tag = 0;
+            byte[] packet = SessionCipher.ReadFramedPacket(Tcp.GetStream(), SessionCipher.MaxFramedPacketBytes), plain;
+            return packet != null && Cipher.TryDecrypt(packet, out tag, out plain) ? plain : null;
         }
 
         public void Dispose()

@@ -96,7 +96,7 @@ namespace BelreNor.Tests
                     }
                     using (var badName = new LanClient())
                     {
-                        badName.Send("PIN", "../evil", "00");
+                        badName.Send("PIN", "../evil");
                         Assert.Throws<EndOfStreamException>(() => badName.Reader.ReadString());
                     }
                     using (var forgedResume = new LanClient())
