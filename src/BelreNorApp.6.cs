@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Principal;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace BelreNor
@@ -41,6 +42,7 @@ namespace BelreNor
                 mainToolTip.SetToolTip(btnToggleHostPin, show ? "Nascondi PIN" : "Mostra PIN");
             };
             btnSaveHostPin = new Button { Text = "Salva", Location = new Point(272, 96), Size = new Size(60, 27), Font = uiFont };
+            btnSaveHostPin.Click += BtnSaveHostPin_Click;
             lblHostPinHint = new Label { Location = new Point(14, 132), Size = new Size(318, 30), Font = new Font("Segoe UI", 8F), ForeColor = Color.DimGray };
             pnlLocalCard.Controls.AddRange(new Control[] { lblLocalCardTitle, txtYourAddress, lblHostPin, txtHostPin, btnToggleHostPin, btnSaveHostPin, lblHostPinHint });
             mainToolTip.SetToolTip(btnToggleHostPin, "Mostra PIN");
@@ -48,9 +50,15 @@ namespace BelreNor
 
             // ---- Pulsanti ----
             btnAbout = new Button { Text = "ℹ Info", Location = new Point(16, 194), Size = new Size(90, 30), Font = uiFont };
+            btnAbout.Click += (s, e) =>
+            {
+                string productName = BelreNorServiceManager.GetInstalledAppDisplayName();
+                MessageBox.Show(productName + "\nBuild " + BuildVersion + "\n© " + PublisherName, "Informazioni su " + productName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            };
             btnUnattendedService = new Button { Text = "📥 Installa BelreNor", Location = new Point(112, 194), Size = new Size(252, 30), Font = uiFont };
             btnUnattendedService.Click += BtnUnattendedService_Click;
             btnElevate = new Button { Text = "🛡 Riavvia come Amministratore", Location = new Point(16, 232), Size = new Size(348, 30), Font = uiFont };
+            btnElevate.Click += BtnElevate_Click;
             mainToolTip.SetToolTip(btnElevate, "Permette di controllare anche le finestre con privilegi elevati");
 
             // ---- Stato e piè di pagina ----
@@ -107,6 +115,80 @@ namespace BelreNor
                 lblHostPinHint.Text = "PIN salvato.";
             else
                 lblHostPinHint.Text = "Almeno 4 caratteri. Vuoto: ogni accesso chiede conferma.";
+        }
+
+        /// <summary>
+        /// Il PIN digitato diventa quello che le sessioni verificano, e il PIN del servizio se
+        /// questo processo è Amministratore; vuoto vale (ogni accesso chiede conferma), da 1 a 3
+        /// caratteri è rifiutato e non cambia nulla.
+        /// </summary>
+        private bool TrySaveHostPin(string typedPin)
+        {
+            string pin = (typedPin ?? "").Trim();
+            if (pin.Length > 0 && pin.Length < 4) return false;
+            hostPin = pin;
+            if (IsRunAsAdmin())
+            {
+                try { HostConfig.SaveServicePin(pin); } catch { }
+            }
+            ApplyPinUiMode(false, lastKnownServiceHasPin, true);
+            return true;
+        }
+
+        private void BtnSaveHostPin_Click(object sender, EventArgs e)
+        {
+            if (TrySaveHostPin(txtHostPin.Text)) return;
+            MessageBox.Show("Il PIN inserito deve contenere almeno 4 caratteri (oppure lascia il campo vuoto per chiedere conferma a ogni accesso).", "PIN troppo corto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            txtHostPin.Focus();
+        }
+
+        /// <summary>
+        /// Il client collegato riceve il ticket con cui tornare attraverso l'agente elevato, poi
+        /// l'host cede la sessione e parte --elevate-session per questo processo (UAC); se l'avvio
+        /// non riesce lo dice un messaggio e i listener ripartono con il controllo periodico.
+        /// </summary>
+        private void BtnElevate_Click(object sender, EventArgs e)
+        {
+            if (Interlocked.CompareExchange(ref hostElevatingFlag, 1, 0) != 0) return;
+            try
+            {
+                string ticket = SecurityHelper.GenerateRandomHex(16);
+                SendToClient("ELEVATING|" + ticket, null, null, activeSessionCipher);
+                StopHostListenersForElevationHandover();
+                var psi = new ProcessStartInfo
+                {
+                    FileName = Application.ExecutablePath,
+                    Arguments = "--elevate-session " + Process.GetCurrentProcess().Id + " " + ticket + " " + myId,
+                    Verb = "runas",
+                    UseShellExecute = true,
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                };
+                using (Process.Start(psi)) { }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Riavvio come Amministratore annullato o non riuscito: " + ex.Message, "Riavvia come Amministratore", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref hostElevatingFlag, 0);
+            }
+        }
+
+        /// <summary>
+        /// Chiudere la finestra la nasconde nel tray; solo una vera chiusura (allowTrueFormClose,
+        /// o la fine della sessione di Windows) termina il programma e ferma l'host.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (!allowTrueFormClose && e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                HideMainWindowToTray();
+                return;
+            }
+            base.OnFormClosing(e);
+            if (!e.Cancel) GracefulShutdownHost();
         }
 
         /// <summary>123456789 diventa "123 456 789"; altri valori restano come sono.</summary>
