@@ -815,6 +815,7 @@ namespace BelreNor
                     EnsureAgentMqttRunning();
                 }
                 Forget(RunAgentHeartbeatFileLoopAsync(appCts.Token));
+                Forget(AgentCoreLoop(appCts.Token));
                 // The agent returns before InitializeComponent, so every control field stays null
                 // in agent mode.
                 return;

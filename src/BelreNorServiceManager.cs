@@ -429,7 +429,7 @@ namespace BelreNor
                 {
                     try { ev.Reset(); } catch { }
                 }
-                return ev;
+                return FollowShutdownFlagOnMono(ev, resetInitial);
             }
             catch
             {
@@ -438,8 +438,35 @@ namespace BelreNor
                 {
                     try { ev.Reset(); } catch { }
                 }
-                return ev;
+                return FollowShutdownFlagOnMono(ev, resetInitial);
             }
+        }
+
+        private static string GetAgentShutdownFlagPath()
+        {
+            return Path.Combine(HostConfig.GetSharedDirPath(), "agent_shutdown.flag");
+        }
+
+        /// <summary>
+        /// Mono tiene gli eventi con nome dentro un solo processo: lì l'evento d'arresto segue un
+        /// file di segnale nella cartella comune, scritto da SignalAgentShutdownEvent e cancellato
+        /// come il Reset iniziale. Su Windows l'evento resta com'è.
+        /// </summary>
+        private static EventWaitHandle FollowShutdownFlagOnMono(EventWaitHandle ev, bool resetInitial)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return ev;
+            string flag = GetAgentShutdownFlagPath();
+            if (resetInitial)
+            {
+                try { File.Delete(flag); } catch { }
+            }
+            // The thread ends when the event is disposed, because WaitOne then throws.
+            new Thread(() =>
+            {
+                try { while (!ev.WaitOne(250)) if (File.Exists(flag)) ev.Set(); }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return ev;
         }
 
         public static void SignalAgentShutdownEvent()
@@ -452,6 +479,15 @@ namespace BelreNor
                 }
             }
             catch { }
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                try
+                {
+                    HostConfig.EnsureSecuredSharedDirOnce();
+                    File.WriteAllText(GetAgentShutdownFlagPath(), "");
+                }
+                catch { }
+            }
         }
 
         private static string GetAgentStateFilePath()
@@ -536,17 +572,55 @@ namespace BelreNor
             userHadForm = IsGlobalMutexHeld(GuiWindowVisibleMutexName);
         }
 
+        /// <summary>Vero se il battito è recente, viene da <paramref name="pid"/> e quel processo è ancora in vita.</summary>
+        private static bool IsAgentBeating(int pid, out string clientId)
+        {
+            int beatPid;
+            string visibleId, pin;
+            if (!TryReadAgentHeartbeat(out beatPid, out visibleId, out pin, out clientId) || beatPid != pid) return false;
+            try
+            {
+                using (Process.GetProcessById(pid)) return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Attende che l'agente <paramref name="pid"/>, subentrato dopo l'elevazione, smetta di
+        /// battere: allora la finestra torna a registrarsi sul broker. Falso subito se nessun agente
+        /// è subentrato (pid 0), falso allo scadere se l'agente resta.
+        /// </summary>
         public static bool WaitForMqttRestartAfterElevationPid(int pid, int timeoutMs, int intervalMs)
         {
+            if (pid <= 0) return false;
+            string clientId;
+            for (int waited = 0; waited < timeoutMs; waited += intervalMs)
+            {
+                if (!IsAgentBeating(pid, out clientId)) return true;
+                Thread.Sleep(intervalMs);
+            }
             return false;
         }
 
+        /// <summary>Installazione permanente: sveglia l'agente che batte, perché serva lui la sessione utente.</summary>
         public static void HandOffAgentToUserSessionIfPresent()
         {
+            int pid;
+            string visibleId, pin, clientId;
+            if (TryReadAgentHeartbeat(out pid, out visibleId, out pin, out clientId)) SignalAgentWakeEvent();
         }
 
+        /// <summary>
+        /// Il passaggio è riuscito se l'agente <paramref name="pid"/> è in vita e serve un client:
+        /// allora la finestra elevata si chiude. Altrimenti non fa nulla e la finestra resta.
+        /// </summary>
         public static void ShutdownElevatedGuiAfterSuccessfulElevationHandoff(int pid)
         {
+            string clientId;
+            if (IsAgentBeating(pid, out clientId) && clientId.Length > 0) BelreNorApp.CloseWindowsAfterElevationHandoff();
         }
 
         /// <summary>
@@ -1063,6 +1137,32 @@ namespace BelreNor
             File.WriteAllText(GetSessionOwnerFilePath(), stamp);
         }
 
+        /// <summary>
+        /// Vero se il file del proprietario nomina un processo che non c'è più, o un altro processo
+        /// con lo stesso PID (l'ora di avvio scritta da WriteSessionOwnerPidFile non torna).
+        /// </summary>
+        internal static bool IsSessionOwnerGone()
+        {
+            string path = GetSessionOwnerFilePath();
+            int pid;
+            long startTicks;
+            if (!File.Exists(path)) return false;
+            string[] stamp = File.ReadAllText(path).Trim().Split('|');
+            if (!int.TryParse(stamp[0], out pid)) return false;
+            try
+            {
+                // Mono reads another process's start time with a few milliseconds of jitter, so
+                // the times are compared to the second.
+                using (Process p = Process.GetProcessById(pid))
+                    return p.HasExited || (stamp.Length > 1 && long.TryParse(stamp[1], out startTicks)
+                        && Math.Abs(p.StartTime.ToUniversalTime().Ticks - startTicks) > TimeSpan.TicksPerSecond);
+            }
+            catch
+            {
+                return true;
+            }
+        }
+
         private static string GetPrimaryShortcutFileName()
         {
             // Una sola icona "BelreNor QS"; il .lnk ha come target il binario service\BelreNor.exe.
@@ -1568,7 +1668,8 @@ namespace BelreNor
             }
             catch (Exception ex)
             {
-                LastError = ex.Message;
+                // Mono has no service manager: its calls throw NotImplementedException.
+                LastError = ex is NotImplementedException ? "Gestore dei servizi di Windows non disponibile su questo sistema: servizio non installato." : ex.Message;
                 return 1;
             }
         }
