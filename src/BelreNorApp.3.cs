@@ -565,6 +565,7 @@ namespace BelreNor
             ClaimOrReplaceActiveSession(sessionToken, requesterId, cipher, pinAuthorized,
                 tcpClient, tcpWriter, tcpLock, streamCts);
             ResetHostSessionFeatures();
+            Forget(RunHostClipboardPollAsync(cipher));
 
             UpdateHostStatus("Stato: Sessione attiva (" + transportLabel + " - " + FormatId(requesterId) + ")", Color.OrangeRed);
 

@@ -173,6 +173,7 @@ namespace BelreNor
         {
             // A file chunk carries its own token on the relay.
             if (innerTag == 3) HandleHostBinaryFileChunk(plain, tcpWriter == null, relayToken, tcpWriter, tcpLock, cipher);
+            if (innerTag == 4) HandleHostClipChunk(plain, tcpWriter == null, relayToken);
             if (innerTag != 1) return;
             string text = Encoding.UTF8.GetString(plain);
             if (tcpWriter == null)
@@ -210,6 +211,19 @@ namespace BelreNor
                 case "FILE_PUT":
                 case "FILE_PUT_END":
                     HandleHostFileCommand(parts[0], text.Substring(Math.Min(text.Length, parts[0].Length + 1)), tcpWriter, tcpLock, cipher);
+                    break;
+                case "CLIP_TEXT":
+                case "CLIP_FILES":
+                case "CLIP_GET":
+                case "CLIP_ACK":
+                case "CLIP_WAIT":
+                case "CLIP_CANCEL":
+                case "CLIP_END":
+                case "CLIP_ERR":
+                    HandleHostClipboardCommand(parts[0], text.Substring(Math.Min(text.Length, parts[0].Length + 1)), tcpWriter, tcpLock, cipher);
+                    break;
+                case "CTRL_ALT_DEL":
+                    Forget(Task.Run(() => BelreNorServiceManager.TriggerCtrlAltDelViaService()));
                     break;
                 case "FRAME_ACK":
                     if (parts.Length > 1 && int.TryParse(parts[1], out number))
@@ -491,15 +505,6 @@ namespace BelreNor
             {
                 if (Interlocked.CompareExchange(ref target, value, current) == current) return;
             }
-        }
-
-        private void PollAndSendHostClipboardIfChanged(BinaryWriter tcpWriter, object tcpLock, SessionCipher cipher)
-        {
-        }
-
-        private Stream OpenHostIncomingVirtualStreamFromClient(string clientId, int entryIndex, long offset)
-        {
-            throw new NotImplementedException();
         }
     }
 }
