@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -35,28 +34,6 @@ namespace BelreNor
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool SetTokenInformation(IntPtr token, int infoClass, ref uint info, int length);
-
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool CreateProcessAsUser(IntPtr token, string application, string commandLine, IntPtr processAttributes,
-            IntPtr threadAttributes, bool inheritHandles, uint flags, IntPtr environment, string currentDirectory,
-            ref StartupInfo startupInfo, out ProcessInformation processInformation);
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct StartupInfo
-        {
-            public int cb;
-            public string lpReserved, lpDesktop, lpTitle;
-            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
-            public short wShowWindow, cbReserved2;
-            public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct ProcessInformation
-        {
-            public IntPtr hProcess, hThread;
-            public int dwProcessId, dwThreadId;
-        }
 
         public BelreNorWindowsService()
         {
@@ -160,13 +137,7 @@ namespace BelreNor
                     if (!DuplicateTokenEx(self.Token, MaximumAllowed, IntPtr.Zero, 1, 1, out token)) return null;
                 }
                 if (!SetTokenInformation(token, TokenSessionId, ref session, 4)) return null;
-                StartupInfo si = new StartupInfo { cb = Marshal.SizeOf(typeof(StartupInfo)), lpDesktop = "winsta0\\default" };
-                ProcessInformation pi;
-                if (!CreateProcessAsUser(token, exe, "\"" + exe + "\" --agent", IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero,
-                        Path.GetDirectoryName(exe), ref si, out pi)) return null;
-                CloseHandle(pi.hThread);
-                CloseHandle(pi.hProcess);
-                return Process.GetProcessById(pi.dwProcessId);
+                return DesktopHelper.StartWithToken(token, exe, "--agent");
             }
             catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
             {
